@@ -225,7 +225,7 @@ namespace Loader
                     {
                         cParam = "/RUN";
                     }
-                    cProgram = "Program.exe";
+                    cProgram = "Program.Exe";
                     cSystem = "System Gartevik";
                     MessageBox.Show("Brak możliwości załadowania parametrów pliku konfiguracyjnego.");
                 }

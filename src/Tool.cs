@@ -10,7 +10,7 @@ namespace Loader
     /// </summary>
     static class Tool
     {
-        private static bool lLog; 
+        private static bool lLog = true; 
         public static bool lError;
         public static bool lUpdate;
         #region GoodPractice
@@ -95,10 +95,9 @@ namespace Loader
             {
                 try
                 {
-                    // "loader.Log" is the same file as "loader.log" because Windows file names
-                    // ignore case. Each call opens and closes the file, so entries already written
+                    // Each call opens and closes the file, so entries already written
                     // survive the final Kill.
-                    FileStream fs = new FileStream("loader.Log", FileMode.Append);
+                    FileStream fs = new FileStream("loader.log", FileMode.Append);
                     sw = new StreamWriter(fs);
                     sw.WriteLine(cText);
                     sw.Close();
