@@ -10,21 +10,21 @@ namespace Ini
     /// </summary>
     public class IniFile
     {
-        public string path;
+        private string cPath;
 
         public IniFile(string INIPath)
         {
-            path = INIPath;
+            cPath = INIPath;
         }
 
         public string IniReadValue(string Section, string Key)
         {
             bool lSekcja = false;
-            if (!File.Exists(path))
+            if (!File.Exists(cPath))
             {
                 return "";
             }
-            foreach (string cLinia in File.ReadAllLines(path))
+            foreach (string cLinia in File.ReadAllLines(cPath))
             {
                 string cTekst = cLinia.Trim();
                 int nPoz = cTekst.IndexOf('=');
