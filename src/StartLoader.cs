@@ -48,8 +48,7 @@ namespace Loader
         {
             if (nStep == 1)
             {
-                // The copy target is the current directory with a trailing backslash, which
-                // CheckDll needs when it appends file names. This replaces any cProgDir read from
+                // The copy target is the current directory. This replaces any cProgDir read from
                 // the configuration.
                 cProgDir = System.IO.Directory.GetCurrentDirectory() + "\\";
                 Tool.CheckDll(cNetDir, cProgDir, cNetMask, label2);
@@ -74,8 +73,8 @@ namespace Loader
             }
             else if (nStep == 3)
             {
-                // Only failed copies in CheckDll set lError. When it is set, the cache step is
-                // skipped.
+                // Failed copies in CheckDll and CheckNewDll set lError. When it is set, the cache
+                // step is skipped.
                 if (Tool.lError)
                 {
                     MessageBox.Show("Wystąpiły błędy aktualizacji programu !");
@@ -166,10 +165,8 @@ namespace Loader
         private void LoadVar(string cFile, string cPar, string cProg)
         {
             // Wyszukaj plik konfiguracyjny
-            if (System.IO.File.Exists(cFile))
+            if (System.IO.File.Exists(Application.StartupPath + "\\" + cFile))
             {
-                // The existence test looks in the current directory, but the file is read from the
-                // startup folder, and the two differ when the loader is started from elsewhere.
                 try
                 {
                     // Załaduj zmienne

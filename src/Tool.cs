@@ -169,8 +169,10 @@ namespace Loader
                 }
                 catch
                 {
-                    // Failures here show a message but leave lError unset.
+                    // A failed copy marks the update as failed and keeps the source file.
+                    lError = true;
                     MessageBox.Show("Błąd kopiowania pliku " + file.Name + " !");
+                    continue;
                 }
                 try
                 {
@@ -232,7 +234,7 @@ namespace Loader
                         {
                             // Sprawdź datę modyfikacji lub istnieje 
                             // Jeżeli istneje to usuń i kopiuj
-                            cTarg = dTar.FullName + file.Name;
+                            cTarg = Path.Combine(dTar.FullName, file.Name);
                             // A file is copied only when the network copy is newer or the target
                             // is missing.
                             if ((file.Exists) & (Plik2Copy(file, cTarg)))
@@ -308,6 +310,7 @@ namespace Loader
                 {
                     MessageBox.Show("Wystąpił błąd podczas uruchomienia : " + cSystem + " !");
                 }
+                myProcess.Dispose();
             }
             else
             {

@@ -32,16 +32,16 @@ namespace Loader.Tests
         }
 
         /// <summary>
-        /// Uruchamia kopię Loader.exe w bieżącym folderze, tak jak użytkownik, i czeka, aż sam się
-        /// zakończy.
+        /// Uruchamia kopię Loader.exe z folderu cFolder (domyślnie bieżącego), tak jak użytkownik,
+        /// i czeka, aż sam się zakończy.
         /// </summary>
-        private static void UruchomLoader(string cArgs)
+        private static void UruchomLoader(string cArgs, string cFolder = ".")
         {
             foreach (string cPlik in Directory.GetFiles(cBin, "System.*.dll").Concat(new[] { Path.Combine(cBin, "Loader.exe") }))
             {
-                File.Copy(cPlik, Path.GetFileName(cPlik), true);
+                File.Copy(cPlik, Path.Combine(cFolder, Path.GetFileName(cPlik)), true);
             }
-            using (Process oProces = Process.Start(new ProcessStartInfo("mono", "Loader.exe " + cArgs) { UseShellExecute = false }))
+            using (Process oProces = Process.Start(new ProcessStartInfo("mono", Path.Combine(cFolder, "Loader.exe") + " " + cArgs) { UseShellExecute = false }))
             {
                 bool lKoniec = oProces.WaitForExit(60000);
                 if (!lKoniec)
@@ -95,6 +95,13 @@ namespace Loader.Tests
             UruchomLoader("/ARG Drugi.Exe");
             Assert.Equal(new[] { "/ARG" }, Wiersze("Drugi.Log", 1));
             Assert.Equal(new[] { "/PLIK" }, Wiersze("Program.Log", 1));
+            // Setup.Cfg czytany jest obok Loader.exe także wtedy, gdy bieżący folder jest inny.
+            string cLoader = NowyFolder();
+            File.WriteAllText("Setup.Cfg", "[Load]\ncParam=/OBOK\ncProgram=Program.Exe\n");
+            NowyFolder();
+            Zastepnik("Program.Exe", "Program.Exe");
+            UruchomLoader("", cLoader);
+            Assert.Equal(new[] { "/OBOK" }, Wiersze("Program.Log", 1));
         }
 
         [Fact]
@@ -143,6 +150,10 @@ namespace Loader.Tests
             Assert.False(File.Exists(Path.Combine(cCel, "Pomin.txt")));
             Assert.True(Tool.lUpdate);
             Assert.False(Tool.lError);
+            // Folder celu bez końcowego "\" też przyjmuje pliki.
+            Plik(cSiec, "Bez.dll", "nowy", dCzas);
+            Tool.CheckDll(cSiec, cCel, "*.dll", new Label());
+            Assert.Equal("nowy", File.ReadAllText(Path.Combine(cCel, "Bez.dll")));
             // Kopia, która się nie udaje (w miejscu celu stoi folder, a w nim folder o tej samej
             // nazwie), ustawia lError.
             Plik(cSiec, "Blad.dll", "nowy", dCzas);
