@@ -25,7 +25,6 @@ namespace Loader
         public StartLoader(string cPar, string cProg)
         {
             InitializeComponent();
-            string cTresc;
             Text = Text + " 5.10";
             // InitTool removes the previous log, so it has to run before the first SaveLogSys
             // call.
@@ -36,8 +35,7 @@ namespace Loader
             progressBar1.Maximum = 100 + nAdd;
             // The command-line values passed here take precedence over the configuration file.
             LoadVar("Setup.Cfg", cPar, cProg);
-            cTresc = "Program : " + cProgram;
-            Tool.SaveLogSys(cTresc);
+            Tool.SaveLogSys("Program : " + cProgram);
         }
         #region Procesy_Uruchomieniowe
         /// <summary>
@@ -193,18 +191,12 @@ namespace Loader
                     // set. Otherwise the values are used as read.
                     if (!(cNetDir == ""))
                     {
-                        System.Text.StringBuilder sbTemp = new System.Text.StringBuilder(cNetDir);
-                        cNetDir = sbTemp.Replace("(C)", "").ToString().Trim();
-                        sbTemp = new System.Text.StringBuilder(cProgDir);
-                        cProgDir = sbTemp.Replace("(C)", "").ToString().Trim();
-                        sbTemp = new System.Text.StringBuilder(cNetMask);
-                        cNetMask = sbTemp.Replace("(C)", "").ToString().Trim();
-                        sbTemp = new System.Text.StringBuilder(cParam);
-                        cParam = sbTemp.Replace("(C)", "").ToString().Trim();
-                        sbTemp = new System.Text.StringBuilder(cProgram);
-                        cProgram = sbTemp.Replace("(C)", "").ToString().Trim();
-                        sbTemp = new System.Text.StringBuilder(cSystem);
-                        cSystem = sbTemp.Replace("(C)", "").ToString().Trim();
+                        cNetDir = cNetDir.Replace("(C)", "").Trim();
+                        cProgDir = cProgDir.Replace("(C)", "").Trim();
+                        cNetMask = cNetMask.Replace("(C)", "").Trim();
+                        cParam = cParam.Replace("(C)", "").Trim();
+                        cProgram = cProgram.Replace("(C)", "").Trim();
+                        cSystem = cSystem.Replace("(C)", "").Trim();
                     }
                 }
                 catch
