@@ -141,8 +141,7 @@ namespace Loader
             SetLabel(oLabel, "Kontrola nowych komponentów");
             string cTarg;
             cTarg = "";
-            var folder = Directory.GetCurrentDirectory();
-            var dirInfo = new DirectoryInfo(folder);
+            DirectoryInfo dirInfo = new DirectoryInfo(Directory.GetCurrentDirectory());
             foreach (FileInfo file in dirInfo.GetFiles(cMask))
             {
                 cTarg = file.Name;
